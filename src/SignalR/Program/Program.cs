@@ -1,0 +1,70 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Crestron.SimplSharp;
+using Microsoft.AspNetCore.SignalR;
+using Newtonsoft.Json.Linq;
+using RenvoLin.Helpers;
+using Serilog.Core;
+using System;
+using HubWithMetrics = RenvoLin.SignalR.HubWithMetrics;
+
+namespace RenvoLin.SignalR.Program
+{
+    public class Program : HubWithMetrics
+    {
+        private readonly Logger log = CrestronSink.GenerateLogger.NewLogger("API-ProgramHub");
+
+        protected override string GetMetricLabel()
+        {
+            return "program";
+        }
+
+        /// <summary>
+        ///     Returns the program's data based on processor id
+        /// </summary>
+        /// <returns></returns>
+        public string GetProgram(string data)
+        {
+            try
+            {
+                var jToken = (JToken) JToken.Parse(FileFunctions.ReadFile(
+                        $"/user/Programs/ProgramConfig-{InitialParametersClass.ApplicationNumber}.json"))["Programs"]
+                    .First(x => x.Value<string>("ProcessorId") == data)
+                    .Value<string>("ProgramId");
+
+                var jsonFile = FileFunctions.ReadFile($"/user/Programs/Program-{jToken}.json");
+
+                return jsonFile;
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex, $"Error with getting program {data}");
+                return "Error";
+            }
+        }
+
+        /// <summary>
+        ///     Returns all the programs in the programs directory
+        /// </summary>
+        /// <returns></returns>
+        public CwsResponse GetAllPrograms()
+        {
+            var programs = Directory.GetFiles("/user/Programs");
+            var messages = new List<object>();
+            foreach (var program in programs)
+            {
+                var cCrestronResponse =
+                    new CrestronResponse<JToken>(
+                        JToken.Parse(FileFunctions.ReadFile("/user/Programs/Program-" + program + ".json")));
+                messages.Add(cCrestronResponse);
+            }
+
+            return new CwsResponse
+            {
+                Status = "Success",
+                Message = messages
+            };
+        }
+    }
+}
