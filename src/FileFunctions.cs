@@ -36,22 +36,20 @@ namespace RenvoLin
 
         public static string ReadFile(string filepath)
         {
-            using (var newFs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
+            try
             {
-                try
+                using (var newFs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
                 {
                     using (var sr = new StreamReader(newFs))
                     {
                         return sr.ReadToEnd();
                     }
                 }
-                catch (Exception ex)
-                {
-                    Log.Error($"Unable to read file {filepath}", ex);
-                    return string.Empty;
-                }
-
-                
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"Unable to read file {filepath}", ex);
+                return string.Empty;
             }
         }
 

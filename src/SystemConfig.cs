@@ -65,6 +65,9 @@ namespace RenvoLin
                 ProgramHelpers.WebHost.RunAsync();
 
                 FileFunctions.ConfigFilePath = ConfigFilePath;
+
+                if (ipAddress.Type == IpAddressesType.Redundant)
+                    new Redundancy.RedundantSystem();
             }
             catch (Exception ex)
             {

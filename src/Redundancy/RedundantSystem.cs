@@ -8,6 +8,7 @@ namespace RenvoLin.Redundancy
     using CrestronSink;
     using Helpers;
     using Microsoft.AspNetCore.SignalR.Client;
+    using Microsoft.Extensions.DependencyInjection;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using RenvoLin.ConfigFile;
@@ -31,7 +32,7 @@ namespace RenvoLin.Redundancy
             this.MainIp = info.IpAddresses.First(x => x.Type == IpAddressesType.Main);
 
             this.VersionHub = new HubConnectionBuilder()
-                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/version")
+                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/version").AddNewtonsoftJsonProtocol()
                 .Build();
 
             // On every disconnect this waits a random 0 to 4 whole seconds and reconnects, because
@@ -44,7 +45,7 @@ namespace RenvoLin.Redundancy
             };
 
             this.ConfigHub = new HubConnectionBuilder()
-                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/config")
+                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/config").AddNewtonsoftJsonProtocol()
                 .Build();
 
             this.ConfigHub.Closed += async (error) =>
@@ -54,7 +55,7 @@ namespace RenvoLin.Redundancy
             };
 
             this.IpaddressesHub = new HubConnectionBuilder()
-                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/ipaddresses")
+                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/ipaddresses").AddNewtonsoftJsonProtocol()
                 .Build();
 
             this.IpaddressesHub.Closed += async (error) =>
@@ -64,7 +65,7 @@ namespace RenvoLin.Redundancy
             };
 
             this.ProgramsHub = new HubConnectionBuilder()
-                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/program")
+                .WithUrl($"http://{this.MainIp.IpAddress}:{this.MainIp.Webport}/program").AddNewtonsoftJsonProtocol()
                 .Build();
 
             this.ProgramsHub.Closed += async (error) =>
@@ -174,14 +175,14 @@ namespace RenvoLin.Redundancy
             try
             {
                 // Message holds untyped objects, so the entry is round-tripped through JSON to
-                // read its "Config" property.
+                // read its "data" property.
                 var response = JToken.Parse(JsonConvert.SerializeObject(this.ConfigHub
                     .InvokeAsync<CwsResponse>("GetConfig")
                     .Result.Message[0]));
 
                 // The target file name uses this program's application number, so the copied
                 // config lands where the local program reads its own config.
-                FileFunctions.WriteFile($"/USER/config-{InitialParametersClass.ApplicationNumber}.json", JsonConvert.SerializeObject(response.Value<string>("Config")));
+                FileFunctions.WriteFile($"/USER/config-{InitialParametersClass.ApplicationNumber}.json", response["data"].ToString());
             }
             catch (Exception e)
             {
@@ -197,9 +198,9 @@ namespace RenvoLin.Redundancy
                     .InvokeAsync<CwsResponse>("GetIpAddresses")
                     .Result.Message[0]));
 
-                // The "Config" string is written as the file content without change, replacing the
-                // local address list for the next start.
-                FileFunctions.WriteFile("/USER/IPAddresses.json", response.Value<string>("Config"));
+                // The "data" document is written as the file content, replacing the local address
+                // list for the next start.
+                FileFunctions.WriteFile("/USER/IPAddresses.json", response["data"].ToString());
             }
             catch (Exception e)
             {

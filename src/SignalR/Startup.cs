@@ -48,8 +48,8 @@ namespace RenvoLin.SignalR
                         .SetIsOriginAllowed(host => true)
                         .AllowCredentials());
             });
-            services.AddMvc();
-            services.AddSignalR();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
+            services.AddSignalR().AddNewtonsoftJsonProtocol();
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
@@ -68,7 +68,7 @@ namespace RenvoLin.SignalR
             app.UseCors("CorsPolicy");
 
             app.UseMvc();
-            app.UseSignalR(options =>
+            app.UseRouting().UseEndpoints(options =>
             {
                 options.MapHub<Version>("/version");
                 options.MapHub<SignalR.ChannelRing.ChannelRing>("/channelring");

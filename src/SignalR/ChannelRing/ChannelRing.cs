@@ -26,7 +26,7 @@ namespace RenvoLin.SignalR.ChannelRing
         /// <inheritdoc/>
         protected override string GetMetricLabel()
         {
-            return "config";
+            return "channel_ring";
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using CrestronSink;
-using Crestron.SimplSharp.Reflection;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json.Linq;
 using RenvoLin.Helpers;

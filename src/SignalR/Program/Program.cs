@@ -50,13 +50,13 @@ namespace RenvoLin.SignalR.Program
         /// <returns></returns>
         public CwsResponse GetAllPrograms()
         {
-            var programs = Directory.GetFiles("/user/Programs");
+            var programs = Directory.GetFiles("/user/Programs", "Program-*.json");
             var messages = new List<object>();
             foreach (var program in programs)
             {
                 var cCrestronResponse =
                     new CrestronResponse<JToken>(
-                        JToken.Parse(FileFunctions.ReadFile("/user/Programs/Program-" + program + ".json")));
+                        JToken.Parse(FileFunctions.ReadFile(program)));
                 messages.Add(cCrestronResponse);
             }
 

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using RenvoLin.SignalR;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenvoLin.Tests
+{
+    /// <summary>
+    /// Starts the web server once, as SystemConfig does once the licence passed, and keeps what
+    /// the processor console prints.
+    /// </summary>
+    public static class Server
+    {
+        public static readonly StringWriter Console = new StringWriter();
+
+        private static readonly Lazy<string> Address = new Lazy<string>(Start);
+
+        static Server()
+        {
+            System.Console.SetOut(TextWriter.Synchronized(Console));
+        }
+
+        public static string Url => Address.Value;
+
+        public static async Task<HubConnection> Connect(string hub)
+        {
+            var connection = new HubConnectionBuilder().WithUrl(Url + hub).AddNewtonsoftJsonProtocol().Build();
+            await connection.StartAsync();
+            return connection;
+        }
+
+        /// <summary>Keeps each call of the event as its name and arguments, joined by spaces.</summary>
+        public static void Record(this HubConnection connection, ConcurrentQueue<string> events, string name, int arguments)
+        {
+            connection.On(name, Enumerable.Repeat(typeof(object), arguments).ToArray(), (args, state) =>
+            {
+                events.Enqueue(string.Join(" ", args.Prepend(name)));
+                return Task.CompletedTask;
+            }, null);
+        }
+
+        public static void Until(Func<bool> condition, string what)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition(), what);
+        }
+
+        public static void Printed(string line) => Until(() => Console.ToString().Contains(line), line);
+
+        public static void Write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        private static string Start()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            SolroRixMetrics.InitializeMetrics();
+            ProgramHelpers.WebHost = NetCoreServer.Server.CreateHostBuilder<Startup>(Crestron.SimplSharp.CrestronIO.Directory.GetApplicationDirectory())
+                .UseUrls($"http://127.0.0.1:{port}").Build();
+            ProgramHelpers.WebHost.RunAsync();
+
+            var started = new ManualResetEventSlim();
+            ProgramHelpers.WebHost.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStarted.Register(started.Set);
+            started.Wait(TimeSpan.FromSeconds(30));
+            return $"http://127.0.0.1:{port}";
+        }
+    }
+}
