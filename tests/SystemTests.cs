@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Threading;
+using Crestron.SimplSharp;
+using Newtonsoft.Json.Linq;
+using RenvoLin.Helpers;
+using RenvoLin.Helpers.ConsoleCommands;
+using RenvoLin.Redundancy;
+using StandardHelpers;
+using Xunit;
+
+namespace RenvoLin.Tests
+{
+    public class SystemTests
+    {
+        [Fact]
+        public void RedundantSystemCopiesTheMainsIpListAndConfig()
+        {
+            var addresses = new JObject
+            {
+                ["IpAddresses"] = new JArray(
+                    new JObject { ["Id"] = "main", ["Type"] = "Main", ["IpAddress"] = "127.0.0.1", ["Webport"] = new Uri(Server.Url).Port },
+                    new JObject { ["Id"] = "backup", ["Type"] = "Redundant", ["IpAddress"] = "127.0.0.2", ["Webport"] = 80 })
+            };
+            Server.Write("/user/IpAddresses.json", addresses.ToString());
+            File.SetLastWriteTimeUtc("/user/IpAddresses.json", new DateTime(2000, 1, 1));
+            Server.Write("/user/config-2.json", "{\"areas\":[{\"id\":\"lobby\"}]}");
+            FileFunctions.ConfigFilePath = "/user/config-2.json";
+            File.Delete("/user/config-1.json");
+
+            new RedundantSystem();
+
+            Assert.True(JToken.DeepEquals(JToken.Parse("{\"areas\":[{\"id\":\"lobby\"}]}"), JToken.Parse(File.ReadAllText("/user/config-1.json"))));
+            Assert.True(File.GetLastWriteTimeUtc("/user/IpAddresses.json").Year > 2000);
+            Assert.True(JToken.DeepEquals(addresses, JToken.Parse(File.ReadAllText("/user/IpAddresses.json"))));
+            Server.Printed("Redundant System Active Version " + typeof(SystemConfig).Assembly.GetName().Version);
+        }
+
+        [Fact]
+        public void ConsoleCommandsGetQuotedWordsAndAreListed()
+        {
+            string[] words = null;
+            Assert.True(ConsoleCommandHelper.AddConsoleCommand(new ConsoleCommandData
+            {
+                Name = "setlabel", Description = "Sets a source label", ExampleUsage = "setlabel appletv \"Apple TV\""
+            }, args => words = args));
+
+            CrestronConsole.RunCommand("setlabel \"Apple TV\" appletv");
+            Assert.Equal(new[] { "Apple TV", "appletv" }, words);
+            CrestronConsole.RunCommand("--");
+            Server.Printed("setlabel: Sets a source label Example: setlabel appletv \"Apple TV\"");
+        }
+
+        [Fact]
+        public void ConfigFileChangeIsRaisedOnlyWhenTheFileIsNewer()
+        {
+            var raised = new ManualResetEventSlim();
+            EventHandler<GenericEventArgs> handler = (sender, e) => raised.Set();
+            EventHelpers.ConfigFileChanged += handler;
+            try
+            {
+                Server.Write("/user/config-9.json", "{}");
+                FileFunctions.ConfigFilePath = "/user/config-9.json";
+                Assert.False(raised.Wait(2500));
+
+                File.Delete("/user/config-9.json");
+                Server.Write("/user/config-9.json", "{\"areas\":[]}");
+                Assert.True(raised.Wait(5000));
+            }
+            finally
+            {
+                EventHelpers.ConfigFileChanged -= handler;
+            }
+        }
+    }
+}
