@@ -76,6 +76,7 @@ namespace RenvoLin.Tests
         [Fact]
         public async Task PanelHubSharesDataEventsLogsAndLabels()
         {
+            Directory.CreateDirectory("/user");
             File.Delete("/user/Labeler-1.json");
             await using var panel = await Server.Connect("/panel");
             await using var other = await Server.Connect("/panel");

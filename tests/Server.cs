@@ -23,13 +23,15 @@ namespace RenvoLin.Tests
     /// </summary>
     public static class Server
     {
-        public static readonly StringWriter Console = new StringWriter();
+        private static readonly StringWriter Output = new StringWriter();
+
+        private static readonly TextWriter Writer = TextWriter.Synchronized(Output);
 
         private static readonly Lazy<string> Address = new Lazy<string>(Start);
 
         static Server()
         {
-            System.Console.SetOut(TextWriter.Synchronized(Console));
+            Console.SetOut(Writer);
         }
 
         public static string Url => Address.Value;
@@ -58,7 +60,12 @@ namespace RenvoLin.Tests
             Assert.True(condition(), what);
         }
 
-        public static void Printed(string line) => Until(() => Console.ToString().Contains(line), line);
+        /// <summary>Waits for the console to print the line; the synchronized writer locks itself while writing.</summary>
+        public static void Printed(string line) => Until(() =>
+        {
+            lock (Writer)
+                return Output.ToString().Contains(line);
+        }, line);
 
         public static void Write(string path, string text)
         {

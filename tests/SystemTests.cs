@@ -30,9 +30,9 @@ namespace RenvoLin.Tests
 
             new RedundantSystem();
 
-            Assert.True(JToken.DeepEquals(JToken.Parse("{\"areas\":[{\"id\":\"lobby\"}]}"), JToken.Parse(File.ReadAllText("/user/config-1.json"))));
+            Assert.Equal(JToken.Parse("{\"areas\":[{\"id\":\"lobby\"}]}").ToString(), JToken.Parse(File.ReadAllText("/user/config-1.json")).ToString());
             Assert.True(File.GetLastWriteTimeUtc("/user/IpAddresses.json").Year > 2000);
-            Assert.True(JToken.DeepEquals(addresses, JToken.Parse(File.ReadAllText("/user/IpAddresses.json"))));
+            Assert.Equal(addresses.ToString(), JToken.Parse(File.ReadAllText("/user/IpAddresses.json")).ToString());
             Server.Printed("Redundant System Active Version " + typeof(SystemConfig).Assembly.GetName().Version);
         }
 

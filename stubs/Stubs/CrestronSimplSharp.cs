@@ -109,7 +109,7 @@ namespace Crestron.SimplSharp
     {
         private readonly string value;
 
-        public SimplSharpString(string value)
+        private SimplSharpString(string value)
         {
             this.value = value;
         }
