@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -18,7 +19,7 @@ namespace RenvoLin.SignalR.ExtremeSwitch
     {
         protected override string GetMetricLabel() => "switch";
 
-        private static Dictionary<string, SwitchController> SwitchCommunication { get; set; }
+        private static IDictionary<string, SwitchController> SwitchCommunication { get; set; }
 
         private Logger log = GenerateLogger.NewLogger("Switch");
         /// <summary>
@@ -31,7 +32,7 @@ namespace RenvoLin.SignalR.ExtremeSwitch
             {
                 if (SwitchCommunication == null)
                 {
-                    SwitchCommunication = new Dictionary<string, SwitchController>();
+                    SwitchCommunication = new ConcurrentDictionary<string, SwitchController>();
                 }
 
                 var id = this.Context.ConnectionId;
