@@ -147,6 +147,7 @@ namespace RenvoLin
                 return;
             if (File.GetCreationTime(ConfigFilePath) > ConfigFileInfo)
             {
+                ConfigFileInfo = File.GetCreationTime(ConfigFilePath);
                 EventHelpers.TriggerConfigFileChanged(new GenericEventArgs(1, 0, string.Empty));
             }
         }

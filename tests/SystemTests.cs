@@ -55,17 +55,22 @@ namespace RenvoLin.Tests
         public void ConfigFileChangeIsRaisedOnlyWhenTheFileIsNewer()
         {
             var raised = new ManualResetEventSlim();
-            EventHandler<GenericEventArgs> handler = (sender, e) => raised.Set();
+            var count = 0;
+            EventHandler<GenericEventArgs> handler = (sender, e) => { Interlocked.Increment(ref count); raised.Set(); };
             EventHelpers.ConfigFileChanged += handler;
             try
             {
                 Server.Write("/user/config-9.json", "{}");
                 FileFunctions.ConfigFilePath = "/user/config-9.json";
                 Assert.False(raised.Wait(2500));
+                var before = FileFunctions.ConfigFileInfo;
 
                 File.Delete("/user/config-9.json");
                 Server.Write("/user/config-9.json", "{\"areas\":[]}");
                 Assert.True(raised.Wait(5000));
+                Thread.Sleep(4500);
+                Assert.Equal(1, count);
+                Assert.True(FileFunctions.ConfigFileInfo > before);
             }
             finally
             {
