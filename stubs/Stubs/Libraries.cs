@@ -42,16 +42,7 @@ namespace StandardHelpers
     {
         public GenericEventArgs(int firstValue, int secondValue, string text)
         {
-            FirstValue = firstValue;
-            SecondValue = secondValue;
-            Text = text;
         }
-
-        public int FirstValue { get; }
-
-        public int SecondValue { get; }
-
-        public string Text { get; }
     }
 }
 
