@@ -12,9 +12,11 @@ namespace RenvoLin.Tests
     {
         private readonly ConcurrentQueue<string> events = new ConcurrentQueue<string>();
 
-        /// <summary>Connects a setup tool to a switch with VLANs Office (10) and Guest (20) and two ports.</summary>
+        /// <summary>Connects a setup tool to a switch with VLANs Office (10) and Guest (20) and two ports,
+        /// and waits for this connection's own last port report.</summary>
         private async Task<HubConnection> ConnectToSwitch()
         {
+            events.Clear();
             Server.Write("/user/ExtremeSwitch.json",
                 "{\"SwitchInfo\":[{\"Id\":\"core\",\"FilePath\":\"/user/switch-core.json\",\"Name\":\"Core\"}]}");
             Server.Write("/user/switch-core.json", "{\"Vlans\":[" +
