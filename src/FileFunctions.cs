@@ -18,7 +18,8 @@ namespace RenvoLin
             set
             {
                 FilePath = value;
-                ConfigFileInfo = File.GetCreationTime(ConfigFilePath);
+                ConfigFileInfo = File.GetLastWriteTime(ConfigFilePath);
+                WatchFileTimer?.Dispose();
                 WatchFileTimer = new CTimer(WatchFile, null, 2000, 2000);
             }
         }
@@ -48,7 +49,7 @@ namespace RenvoLin
             }
             catch (Exception ex)
             {
-                Log.Error($"Unable to read file {filepath}", ex);
+                Log.Error(ex, $"Unable to read file {filepath}");
                 return string.Empty;
             }
         }
@@ -73,7 +74,7 @@ namespace RenvoLin
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("Exception in JSON Deserialize, unable to complete load", ex);
+                    Log.Error(ex, "Exception in JSON Deserialize, unable to complete load");
                     return default;
                 }
             }
@@ -115,7 +116,7 @@ namespace RenvoLin
             }
             catch (Exception ex)
             {
-                Log.Error("Config File Save Exception", ex);
+                Log.Error(ex, "Config File Save Exception");
                 return false;
             }
         }
@@ -135,7 +136,7 @@ namespace RenvoLin
             }
             catch (Exception ex)
             {
-                Log.Error($"Unable to write file {filepath}", ex);
+                Log.Error(ex, $"Unable to write file {filepath}");
                 return false;
             }
         }
@@ -145,9 +146,9 @@ namespace RenvoLin
             // If File Has been Deleted (Idk why) and no system is up yet.. skip..
             if (!FileExists(ConfigFilePath))
                 return;
-            if (File.GetCreationTime(ConfigFilePath) > ConfigFileInfo)
+            if (File.GetLastWriteTime(ConfigFilePath) > ConfigFileInfo)
             {
-                ConfigFileInfo = File.GetCreationTime(ConfigFilePath);
+                ConfigFileInfo = File.GetLastWriteTime(ConfigFilePath);
                 EventHelpers.TriggerConfigFileChanged(new GenericEventArgs(1, 0, string.Empty));
             }
         }

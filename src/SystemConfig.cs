@@ -62,7 +62,8 @@ namespace RenvoLin
                 ProgramHelpers.WebHost = NetCoreServer.Server.CreateHostBuilder<Startup>(Directory.GetApplicationDirectory())
                     .UseUrls($"http://0.0.0.0:{ipAddress.Webport}").Build();
 
-                ProgramHelpers.WebHost.RunAsync();
+                ProgramHelpers.WebHost.RunAsync().ContinueWith(task => log.Fatal(task.Exception, "Web server stopped"),
+                    System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
 
                 FileFunctions.ConfigFilePath = ConfigFilePath;
 

@@ -35,6 +35,14 @@ namespace RenvoLin.Tests
             var info = await tool.InvokeAsync<JToken>("GetConfigFileInfo");
             Assert.Equal("Success", (string)info["status"]);
             Assert.NotNull(info["message"][0]["modifiedTime"]);
+
+            using var http = new HttpClient();
+            foreach (var (origin, allowed) in new[] { ("http://panel.local", true), ("http://elsewhere.local", false) })
+            {
+                var negotiate = new HttpRequestMessage(HttpMethod.Post, Server.Url + "/config/negotiate?negotiateVersion=1");
+                negotiate.Headers.Add("Origin", origin);
+                Assert.Equal(allowed, (await http.SendAsync(negotiate)).Headers.Contains("Access-Control-Allow-Origin"));
+            }
         }
 
         [Fact]

@@ -81,6 +81,7 @@ namespace RenvoLin.Tests
             listener.Stop();
 
             SolroRixMetrics.InitializeMetrics();
+            Environment.SetEnvironmentVariable("CorsOrigins__0", "http://panel.local");
             ProgramHelpers.WebHost = NetCoreServer.Server.CreateHostBuilder<Startup>(Crestron.SimplSharp.CrestronIO.Directory.GetApplicationDirectory())
                 .UseUrls($"http://127.0.0.1:{port}").Build();
             ProgramHelpers.WebHost.RunAsync();

@@ -85,6 +85,13 @@ namespace RenvoLin.Tests
             var id = closing.ConnectionId;
             await closing.DisposeAsync();
             Server.Printed(id + " Client Switch Disconnect Called.");
+
+            // A switch id that the config does not hold ends the session instead of the program.
+            await using var unknown = await Server.Connect("/switch");
+            unknown.Record(events, "SwitchDisconnected", 0);
+            events.Clear();
+            Assert.Equal("Success", (string)(await unknown.InvokeAsync<JToken>("Connect", "edge"))["status"]);
+            Expect("SwitchDisconnected");
         }
     }
 }

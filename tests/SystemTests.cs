@@ -65,7 +65,6 @@ namespace RenvoLin.Tests
                 Assert.False(raised.Wait(2500));
                 var before = FileFunctions.ConfigFileInfo;
 
-                File.Delete("/user/config-9.json");
                 Server.Write("/user/config-9.json", "{\"areas\":[]}");
                 Assert.True(raised.Wait(5000));
                 Thread.Sleep(4500);

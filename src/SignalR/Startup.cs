@@ -45,7 +45,7 @@ namespace RenvoLin.SignalR
 
                     builder => builder.AllowAnyHeader()
                         .AllowAnyMethod()
-                        .SetIsOriginAllowed(host => true)
+                        .WithOrigins(Configuration.GetSection("CorsOrigins").Get<string[]>() ?? new string[0])
                         .AllowCredentials());
             });
             services.AddMvc(options => options.EnableEndpointRouting = false);

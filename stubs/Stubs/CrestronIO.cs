@@ -25,6 +25,8 @@ namespace Crestron.SimplSharp.CrestronIO
         public static void Delete(string path) => System.IO.File.Delete(Paths.Resolve(path));
 
         public static DateTime GetCreationTime(string path) => System.IO.File.GetCreationTime(Paths.Resolve(path));
+
+        public static DateTime GetLastWriteTime(string path) => System.IO.File.GetLastWriteTime(Paths.Resolve(path));
     }
 
     public static class Directory

@@ -58,6 +58,8 @@ namespace Crestron.SimplSharp
         {
             timer = new Timer(s => callback(s), state, dueTime, repeatPeriod);
         }
+
+        public void Dispose() => timer.Dispose();
     }
 
     public static class InitialParametersClass

@@ -17,7 +17,14 @@ namespace RenvoLin.Helpers.ConsoleCommands
             Commands = new List<ConsoleCommandData>();
             // The "--" help command is registered once, on the first use of this class, and it
             // lists only the commands added through AddConsoleCommand.
-            CrestronConsole.AddNewConsoleCommand(HelpAll, @"--", "Print all programmer commands", ConsoleAccessLevelEnum.AccessOperator);
+            try
+            {
+                CrestronConsole.AddNewConsoleCommand(HelpAll, @"--", "Print all programmer commands", ConsoleAccessLevelEnum.AccessOperator);
+            }
+            catch (Exception ex)
+            {
+                Log.Information(ex, "Unable to Add Console Command --, is this a Simpl#Pro system?");
+            }
         }
 
         private static List<ConsoleCommandData> Commands { get; }

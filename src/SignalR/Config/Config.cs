@@ -59,7 +59,7 @@ namespace RenvoLin.SignalR.Config
             var fullPath = Path.GetFullPath(Path.Combine(basePath, filename));
             if (!fullPath.StartsWith(basePath, StringComparison.Ordinal))
                 throw new UnauthorizedAccessException($"File name '{filename}' is outside of {baseFolder}.");
-            return baseFolder + filename;
+            return fullPath;
         }
 
         public CwsResponse GetConfigFileInfo()

@@ -45,6 +45,8 @@ namespace RenvoLin.SignalR.ExtremeSwitch
 
                 var t = new Thread(() =>
                 {
+                    try
+                    {
                     log.Information(id+" Client Starting Switch Connection");
 
                     var json = FileFunctions.ReadFile("/user/ExtremeSwitch.json");
@@ -60,7 +62,12 @@ namespace RenvoLin.SignalR.ExtremeSwitch
                     SwitchCommunication[id].SwitchCommunication.ReadFile(info.FilePath);
                     SwitchCommunication[id].SwitchCommunication.Connect();
 
-                    
+                    }
+                    catch (Exception e)
+                    {
+                        log.Error(e, "Error with switch Connect("+switchid+")");
+                        RunInHubContext<SwitchControl>(context => context.Clients.Client(id).SendAsync("SwitchDisconnected"));
+                    }
                 });
                 t.Start();
                 return new CwsResponse()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Crestron.SimplSharp;
@@ -13,7 +14,7 @@ namespace RenvoLin.SignalR.Panel
     {
         private readonly Logger log = CrestronSink.GenerateLogger.NewLogger("API-PanelHub");
         private static string Data { get; set; }
-        private static Dictionary<string, string> Labels { get; set; }
+        private static IDictionary<string, string> Labels { get; set; }
 
         protected override string GetMetricLabel()
         {
@@ -61,19 +62,19 @@ namespace RenvoLin.SignalR.Panel
         /// Gets the Full label Object, for rev
         /// </summary>
         /// <returns></returns>
-        public Dictionary<string, string> GetLabels()
+        public IDictionary<string, string> GetLabels()
         {
             if (FileFunctions.FileExists($"/user/Labeler-{InitialParametersClass.ApplicationNumber}.json"))
             {
 
                 if (Labels == null)
-                    Labels = JsonConvert.DeserializeObject<Dictionary<string, string>>(
+                    Labels = JsonConvert.DeserializeObject<ConcurrentDictionary<string, string>>(
                         FileFunctions.ReadFile($"/user/Labeler-{InitialParametersClass.ApplicationNumber}.json"));
 
                 return Labels;
             }
 
-            Labels = new Dictionary<string, string>();
+            Labels = new ConcurrentDictionary<string, string>();
 
             return Labels;
         }
@@ -91,12 +92,12 @@ namespace RenvoLin.SignalR.Panel
 
                 if (FileFunctions.FileExists($"/user/Labeler-{InitialParametersClass.ApplicationNumber}.json"))
                 {
-                    Labels = JsonConvert.DeserializeObject<Dictionary<string, string>>(FileFunctions.ReadFile($"/user/Labeler-{InitialParametersClass.ApplicationNumber}.json"));
+                    Labels = JsonConvert.DeserializeObject<ConcurrentDictionary<string, string>>(FileFunctions.ReadFile($"/user/Labeler-{InitialParametersClass.ApplicationNumber}.json"));
 
                 }
                 else
                 {
-                    Labels = new Dictionary<string, string>();
+                    Labels = new ConcurrentDictionary<string, string>();
                 }
             }
 

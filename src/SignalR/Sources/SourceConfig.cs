@@ -65,8 +65,9 @@ namespace RenvoLin.SignalR.Sources
                         .First(x => x.Value<string>("Id") == sourceid);
                 return JsonConvert.SerializeObject(jToken);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                log.Error(ex, $"Error with Getting Single Source Config {sourceid}");
                 return string.Empty;
             }
         }
