@@ -28,10 +28,10 @@ namespace RenvoLin.ConfigFile
     }
 
     /// <summary>
-    /// Load2 has the same shape as Load. Shades keeps it as a separate type so its JSON can diverge
-    /// from Lights.
+    /// ShadeLoad has the same shape as Load. Shades keeps it as a separate type so its JSON can
+    /// diverge from Lights.
     /// </summary>
-    public class Load2
+    public class ShadeLoad
     {
         public string id { get; set; }
         public string name { get; set; }
@@ -39,7 +39,7 @@ namespace RenvoLin.ConfigFile
 
     public class Shades
     {
-        public List<Load2> loads { get; set; }
+        public List<ShadeLoad> loads { get; set; }
         public List<string> presets { get; set; }
     }
 
@@ -61,10 +61,10 @@ namespace RenvoLin.ConfigFile
     }
 
     /// <summary>
-    /// Area2 is a child area nested inside Area.areas, and parentId refers to an area id as a
+    /// SubArea is a child area nested inside Area.areas, and parentId refers to an area id as a
     /// string.
     /// </summary>
-    public class Area2
+    public class SubArea
     {
         public bool allowAdjacent { get; set; }
         public string floorPlan { get; set; }
@@ -78,7 +78,7 @@ namespace RenvoLin.ConfigFile
     public class Area
     {
         public bool allowAdjacent { get; set; }
-        public List<Area2> areas { get; set; }
+        public List<SubArea> areas { get; set; }
         public string floorPlan { get; set; }
         public string id { get; set; }
         public string name { get; set; }
