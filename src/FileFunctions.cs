@@ -78,12 +78,7 @@ namespace RenvoLin
                     return default;
                 }
             }
-            T data;
-
-            data = jsonFile.ToObject<T>();
-            
-
-            return data;
+            return jsonFile.ToObject<T>();
         }
 
         public static bool DeleteFile(string filepath)

@@ -11,7 +11,6 @@ using RenvoLin.ConfigFile;
 using SeriousBit.Ellipter;
 using Serilog.Core;
 using CrestronControlSystem = Crestron.SimplSharpPro.CrestronControlSystem;
-using RenvoLin;
 using RenvoLin.SignalR;
 
 namespace RenvoLin

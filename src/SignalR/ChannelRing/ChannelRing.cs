@@ -44,13 +44,11 @@ namespace RenvoLin.SignalR.ChannelRing
                 // up in the catch below.
                 string info = FileFunctions.ReadFile(RingFilePath("/USER/ChannelRing", ringid));
 
-                var res = new CwsResponse()
+                return new CwsResponse()
                 {
                     Status = "Success",
                     Message = new List<object> { new { ChannelRingInfo = JToken.Parse(info) } },
                 };
-
-                return res;
             }
             catch (Exception e)
             {
@@ -638,8 +636,7 @@ namespace RenvoLin.SignalR.ChannelRing
             var masterInfo = JsonConvert.DeserializeObject<ChannelRingMaster>(info);
             // Several areas can share one ring, so the values are de-duplicated to list each ring
             // id once.
-            var distinctMaster = masterInfo.ZoneInformation.Values.Distinct();
-            return distinctMaster.ToList();
+            return masterInfo.ZoneInformation.Values.Distinct().ToList();
         }
 
         /// <summary>
@@ -681,9 +678,9 @@ namespace RenvoLin.SignalR.ChannelRing
                 }
             }
 
-            foreach (var kvp in toRemove)
+            foreach (var key in toRemove)
             {
-                masterInfo.ZoneInformation.Remove(kvp);
+                masterInfo.ZoneInformation.Remove(key);
             }
 
             FileFunctions.WriteFile("/USER/ChannelRingMaster.json", JsonConvert.SerializeObject(masterInfo));

@@ -101,13 +101,12 @@ namespace RenvoLin.SignalR.Config
             }
             catch (Exception e)
             {
-                var status = "Error";
                 messages = new List<object>() { new { Message = e.Message }, new { StackTrace = e.StackTrace } };
                 log.Error(e, "Unable to get CSV File.");
 
                 return new CwsResponse()
                 {
-                    Status = status,
+                    Status = "Error",
                     Message = messages
                 };
             }
@@ -141,13 +140,12 @@ namespace RenvoLin.SignalR.Config
             }
             catch (Exception e)
             {
-                var status = "Error";
                 messages = new List<object>() { new { Message = e.Message }, new { StackTrace = e.StackTrace } };
                 log.Error(e, $"Unable to get {filename} File.");
 
                 return new CwsResponse()
                 {
-                    Status = status,
+                    Status = "Error",
                     Message = messages
                 };
             }
@@ -169,13 +167,12 @@ namespace RenvoLin.SignalR.Config
             }
             catch (Exception e)
             {
-                var status = "Error";
                 messages = new List<object>() { new { Message = e.Message }, new { StackTrace = e.StackTrace } };
                 log.Error(e, $"Unable to get {filename} File.");
 
                 return new CwsResponse()
                 {
-                    Status = status,
+                    Status = "Error",
                     Message = messages
                 };
             }

@@ -161,9 +161,8 @@ namespace RenvoLin.SignalR.ExtremeSwitch
         }
         private void PortVlansParse(string caller, ushort portnum, SimplSharpString vlanName)
         {
-            var id = caller;
-            var vlan = SwitchCommunication[id].VlanNames.First(x => x.Value.Contains(vlanName.ToString())).Key;
-            var color = SwitchCommunication[id].VlanColorHex[vlan];
+            var vlan = SwitchCommunication[caller].VlanNames.First(x => x.Value.Contains(vlanName.ToString())).Key;
+            var color = SwitchCommunication[caller].VlanColorHex[vlan];
             RunInHubContext<SwitchControl>(context =>
             {
 
@@ -174,10 +173,9 @@ namespace RenvoLin.SignalR.ExtremeSwitch
         {
             try
             {
-                var id = caller;
-                SwitchCommunication[id].VlanColorHex.Add(vlannum.ToString(), rgb.ToString());
-                SwitchCommunication[id].VlanIds.Add(vlannum.ToString(), vlanidnum);
-                SwitchCommunication[id].VlanNames.Add(vlannum.ToString(), vlanname.ToString());
+                SwitchCommunication[caller].VlanColorHex.Add(vlannum.ToString(), rgb.ToString());
+                SwitchCommunication[caller].VlanIds.Add(vlannum.ToString(), vlanidnum);
+                SwitchCommunication[caller].VlanNames.Add(vlannum.ToString(), vlanname.ToString());
 
                 RunInHubContext<SwitchControl>(context =>
                 {

@@ -20,11 +20,9 @@ namespace RenvoLin.SignalR.IpAddress
 
         public CwsResponse GetIpAddresses()
         {
-            var ret = new CwsResponse();
             var result = FileFunctions.ReadFile("/USER/IpAddresses.json");
             
             
-            var status = "Success";
             var message = new List<object>
             {
 
@@ -32,10 +30,7 @@ namespace RenvoLin.SignalR.IpAddress
                 new CrestronResponse<System.DateTime>(FileFunctions.GetFileInfo("/USER/IpAddresses.json"))
             };
 
-            ret.Status = status;
-            ret.Message = message;
-
-            return ret;
+            return new CwsResponse { Status = "Success", Message = message };
 
         }
 

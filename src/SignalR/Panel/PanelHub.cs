@@ -113,7 +113,6 @@ namespace RenvoLin.SignalR.Panel
                     Labels.Add(id, label);
                 }
 
-                const string status = "Success";
                 var message = new List<object>();
 
                 await Clients.Others.SendAsync("LabelsChanged", Labels);
@@ -122,14 +121,13 @@ namespace RenvoLin.SignalR.Panel
 
                 return new CwsResponse
                 {
-                    Status = status,
+                    Status = "Success",
                     Message = message
                 };
 
             }
             catch (Exception e)
             {
-                const string status = "Error";
                 var message = new List<object>
                 {
                     new ErrorMessage<string>(e.Message),
@@ -139,7 +137,7 @@ namespace RenvoLin.SignalR.Panel
 
                 return new CwsResponse
                 {
-                    Status = status,
+                    Status = "Error",
                     Message = message
                 };
             }

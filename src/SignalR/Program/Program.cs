@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using RenvoLin.Helpers;
 using Serilog.Core;
 using System;
-using HubWithMetrics = RenvoLin.SignalR.HubWithMetrics;
 
 namespace RenvoLin.SignalR.Program
 {
@@ -28,14 +27,12 @@ namespace RenvoLin.SignalR.Program
         {
             try
             {
-                var jToken = (JToken) JToken.Parse(FileFunctions.ReadFile(
+                var programId = JToken.Parse(FileFunctions.ReadFile(
                         $"/user/Programs/ProgramConfig-{InitialParametersClass.ApplicationNumber}.json"))["Programs"]
                     .First(x => x.Value<string>("ProcessorId") == data)
                     .Value<string>("ProgramId");
 
-                var jsonFile = FileFunctions.ReadFile($"/user/Programs/Program-{jToken}.json");
-
-                return jsonFile;
+                return FileFunctions.ReadFile($"/user/Programs/Program-{programId}.json");
             }
             catch (Exception ex)
             {
@@ -54,10 +51,7 @@ namespace RenvoLin.SignalR.Program
             var messages = new List<object>();
             foreach (var program in programs)
             {
-                var cCrestronResponse =
-                    new CrestronResponse<JToken>(
-                        JToken.Parse(FileFunctions.ReadFile(program)));
-                messages.Add(cCrestronResponse);
+                messages.Add(new CrestronResponse<JToken>(JToken.Parse(FileFunctions.ReadFile(program))));
             }
 
             return new CwsResponse

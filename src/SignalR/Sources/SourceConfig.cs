@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RenvoLin.Helpers;
 using Serilog.Core;
-using HubWithMetrics = RenvoLin.SignalR.HubWithMetrics;
 
 namespace RenvoLin.SignalR.Sources
 {
@@ -30,7 +29,7 @@ namespace RenvoLin.SignalR.Sources
             try
             {
                 var jToken =
-                    (JToken) JToken.Parse(FileFunctions.ReadFile(
+                    JToken.Parse(FileFunctions.ReadFile(
                             $"/USER/Sources-{InitialParametersClass.ApplicationNumber}.json"))["Sources"]
                         .First(x => x.Value<string>("Id") == sourceid);
 
@@ -42,11 +41,10 @@ namespace RenvoLin.SignalR.Sources
             }
             catch (Exception ex)
             {
-                var status = "Error";
                 var message = new List<object>
                     {new ErrorMessage<string>(ex.Message), new StackTraceMessage<string>(ex.StackTrace)};
                 log.Error(ex, $"Error with Getting Single Source Config {sourceid}");
-                return new CwsResponse {Status = status, Message = message};
+                return new CwsResponse {Status = "Error", Message = message};
             }
         }
 
@@ -60,7 +58,7 @@ namespace RenvoLin.SignalR.Sources
             try
             {
                 var jToken =
-                    (JToken) JToken.Parse(FileFunctions.ReadFile(
+                    JToken.Parse(FileFunctions.ReadFile(
                             $"/USER/Sources-{InitialParametersClass.ApplicationNumber}.json"))["Sources"]
                         .First(x => x.Value<string>("Id") == sourceid);
                 return JsonConvert.SerializeObject(jToken);
@@ -91,11 +89,10 @@ namespace RenvoLin.SignalR.Sources
             }
             catch (Exception ex)
             {
-                var status = "Error";
                 var message = new List<object>
                     {new ErrorMessage<string>(ex.Message), new StackTraceMessage<string>(ex.StackTrace)};
                 log.Error(ex, "Error with Getting all Source Config");
-                return new CwsResponse {Status = status, Message = message};
+                return new CwsResponse {Status = "Error", Message = message};
             }
         }
 
