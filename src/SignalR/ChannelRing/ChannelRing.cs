@@ -477,20 +477,20 @@ namespace RenvoLin.SignalR.ChannelRing
                 {
                     // An unknown current source (-1) and the first entry (0) both fail the check
                     // below, so both return the last channel.
-                    int nextIndex = channels.Select(x => x.Value<string>()).ToList().IndexOf(currentsourceid);
+                    int index = channels.Select(x => x.Value<string>()).ToList().IndexOf(currentsourceid);
 
                     // Setting the index to Count makes the index used below Count - 1, the last
                     // entry. Example: [A,B,C] with current A gives A's index 0, then 3, then entry
                     // 2, C. An empty ring gives index -1, which throws into the catch.
-                    if (nextIndex - 1 < 0)
+                    if (index - 1 < 0)
                     {
-                        nextIndex = channels.Count;
+                        index = channels.Count;
                     }
 
                     return new CwsResponse()
                     {
                         Status = "Success",
-                        Message = new List<object> { new { SourceId = channels[nextIndex - 1].Value<string>() } },
+                        Message = new List<object> { new { SourceId = channels[index - 1].Value<string>() } },
                     };
                 }
                 else
@@ -530,20 +530,20 @@ namespace RenvoLin.SignalR.ChannelRing
 
                 // With -1 for an unknown source, or 0 for the first entry, the branch below picks
                 // the last channel.
-                int nextIndex = ringInfo.ChannelRing.IndexOf(currentsourceid);
+                int index = ringInfo.ChannelRing.IndexOf(currentsourceid);
 
-                if (nextIndex - 1 < 0)
+                if (index - 1 < 0)
                 {
                     // An empty ring sets this to -1, and the indexer then throws into the catch,
                     // which returns an empty string.
-                    nextIndex = ringInfo.ChannelRing.Count - 1;
+                    index = ringInfo.ChannelRing.Count - 1;
                 }
                 else
                 {
-                    nextIndex--;
+                    index--;
                 }
 
-                return ringInfo.ChannelRing[nextIndex];
+                return ringInfo.ChannelRing[index];
             }
             catch (Exception e)
             {

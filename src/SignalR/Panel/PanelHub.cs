@@ -42,14 +42,14 @@ namespace RenvoLin.SignalR.Panel
             log.Error(error);
         }
 
-        public void LogInfo(string error)
+        public void LogInfo(string message)
         {
-            log.Information(error);
+            log.Information(message);
         }
 
-        public void LogDebug(string error)
+        public void LogDebug(string message)
         {
-            log.Debug(error);
+            log.Debug(message);
         }
 
         public void LogFatal(string error)
